@@ -81,9 +81,11 @@ namespace ShamanUnofficialPatch
                     }
 
                     // Example name: ItemDisplays_Foo_rebuilt. The return type and parameter types
-                    // are taken from the loaded method.
+                    // are taken from the loaded method; the copy is static, so an instance method's
+                    // instance comes first, as it sits on the stack at its call sites.
+                    var parameters = original.GetParameters().Select(p => p.ParameterType);
                     var dmd = new DynamicMethodDefinition(original.DeclaringType.Name + "_" + original.Name + "_rebuilt",
-                        original.ReturnType, original.GetParameters().Select(p => p.ParameterType).ToArray());
+                        original.ReturnType, (original.IsStatic ? parameters : parameters.Prepend(original.DeclaringType)).ToArray());
                     CopyBody(src, dmd, typeFullName, fieldName, setter);
                     // Generate compiles the copied body into the MethodInfo handed back to the
                     // caller.
@@ -163,11 +165,12 @@ namespace ShamanUnofficialPatch
                         break;
                     case VariableDefinition v:
                         // Locals and parameters are matched by index to the new method's
-                        // definitions.
+                        // definitions; an instance method's parameters sit one further on, after
+                        // its instance, whose Index is -1.
                         ins.Operand = body.Variables[v.Index];
                         break;
                     case ParameterDefinition p:
-                        ins.Operand = dmd.Definition.Parameters[p.Index];
+                        ins.Operand = dmd.Definition.Parameters[src.HasThis ? p.Index + 1 : p.Index];
                         break;
                     case Instruction _:
                     case Instruction[] _:

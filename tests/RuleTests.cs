@@ -18,6 +18,12 @@ namespace ShamanUnofficialPatch.Tests
         public static void Store(Counter counter, int value) => counter.field = value;
 
         public static int Read(Counter counter) => counter.field;
+
+        public void Next(int value)
+        {
+            value++;
+            field = value;
+        }
     }
 
     public class RuleTests
@@ -36,6 +42,9 @@ namespace ShamanUnofficialPatch.Tests
             Build("Store", here, out string why, out _).Invoke(null, new object[] { counter, 7 });
             Assert.Null(why);
             Assert.Equal((0, 7), (counter.field, counter.Property));
+            // An instance method's copy takes the instance first, and its own argument after it.
+            Build("Next", here, out why, out _).Invoke(null, new object[] { counter, 7 });
+            Assert.Equal((0, 8), (counter.field, counter.Property));
 
             Assert.Null(Build("Read", here, out why, out bool notNeeded));
             Assert.True(notNeeded);
