@@ -9,7 +9,6 @@
  * run first.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;

@@ -15,12 +15,8 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx;
-using BepInEx.Logging;
-using Cecil = Mono.Cecil;
 using HarmonyLib;
-using MonoMod.Utils;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 
 namespace ShamanUnofficialPatch
 {
@@ -114,7 +110,7 @@ namespace ShamanUnofficialPatch
                     return;
                 }
 
-                var characterModel = System.Type.GetType("RoR2.CharacterModel, RoR2");
+                var characterModel = Type.GetType("RoR2.CharacterModel, RoR2");
                 // Passing true also returns a non-public setter. The rebuilt method is only
                 // created when a one-argument setter exists.
                 var setter = characterModel?.GetProperty("invisibilityCount", Any)?.GetSetMethod(true);

@@ -94,7 +94,7 @@ namespace ShamanUnofficialPatch
             if (compat == null || compat.GetType("CompatShield.ShamanModelFix") == null) return false;
             FieldInfo f = compat.GetType("CompatShield.CompatShieldPatcher")
                 ?.GetField("shamanModelFix",
-                    System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                    BindingFlags.NonPublic | BindingFlags.Static);
             // Example: a shamanModelFix field of type int, or no field at all, counts as on and
             // skips ShamanFix; only a readable bool holding false returns false.
             return f == null || f.FieldType != typeof(bool) || (bool)f.GetValue(null);
