@@ -51,7 +51,7 @@ namespace ShamanUnofficialPatch
         private static FieldInfo prefabsField, checkCountField, checkAssetField;
 
         // The displays loaded at runtime, so the same address is not loaded twice.
-        private static Dictionary<string, object> loadedByKey;
+        private static Dictionary<string, GameObject> loadedByKey;
 
         /// <summary>
         /// Every failure path logs and returns without patching, and any throw, including one from
@@ -225,10 +225,10 @@ namespace ShamanUnofficialPatch
         {
             // An empty key is neither loaded nor cached.
             if (string.IsNullOrEmpty(key)) return null;
-            loadedByKey ??= new Dictionary<string, object>();
+            loadedByKey ??= new Dictionary<string, GameObject>();
             // A cached hit is returned without touching Addressables, and a cached miss comes back
             // as null.
-            if (loadedByKey.TryGetValue(key, out object prev)) return prev as GameObject;
+            if (loadedByKey.TryGetValue(key, out GameObject prev)) return prev;
             GameObject loaded = null;
             try
             {

@@ -251,7 +251,7 @@ namespace ShamanUnofficialPatch
         /// Keyed by renderer instance ID, it holds the full Transform[] while that renderer is
         /// trimmed. Having a key is how Match knows the renderer is trimmed.
         /// </summary>
-        private static readonly Dictionary<int, object> originals = new Dictionary<int, object>();
+        private static readonly Dictionary<int, Transform[]> originals = new Dictionary<int, Transform[]>();
         private static bool logged;
         private static bool warned;
 
@@ -309,7 +309,7 @@ namespace ShamanUnofficialPatch
                 }
                 else
                 {
-                    body.bones = (Transform[])originals[id];
+                    body.bones = originals[id];
                     originals.Remove(id);
                 }
             }
@@ -360,7 +360,7 @@ namespace ShamanUnofficialPatch
             foreach (var id in new List<int>(originals.Keys))
             {
                 // A destroyed first bone is taken to mean the model is gone.
-                if (!((Transform[])originals[id])[0])
+                if (!originals[id][0])
                 {
                     originals.Remove(id);
                 }
