@@ -101,10 +101,10 @@ namespace ShamanUnofficialPatch
                 // InitializeCharacterModel are patched only so that their calls to it go to the
                 // copy.
                 original = methods.FirstOrDefault(m => m.Name == "SetupCharacterModel" && m.GetParameters().Length == 2);
-                var called = methods.FirstOrDefault(m => m.Name == "SetupCharacterModel" && m.GetParameters().Length == 1);
+                var overload = methods.FirstOrDefault(m => m.Name == "SetupCharacterModel" && m.GetParameters().Length == 1);
                 var baseClass = shaman.GetType("ShamanMod.Modules.Characters.CharacterBase");
                 var initialize = baseClass?.GetMethod("InitializeCharacterModel", Any);
-                if (original == null || called == null || initialize == null)
+                if (original == null || overload == null || initialize == null)
                 {
                     Preloader.Log.LogWarning("Model setup not changed: Prefabs.SetupCharacterModel or CharacterBase.InitializeCharacterModel not found (a different Shaman version?)");
                     return;
@@ -129,11 +129,11 @@ namespace ShamanUnofficialPatch
                 }
 
                 string why;
-                bool doneBefore;
-                // doneBefore means the method no longer writes the old field, so there is nothing
+                bool notNeeded;
+                // notNeeded means the method no longer writes the old field, so there is nothing
                 // to change. Otherwise a null result comes with the reason in why.
-                rebuilt = FieldToPropertyReEmit.Build(original, path, "RoR2.CharacterModel", "invisibilityCount", setter, out why, out doneBefore);
-                if (doneBefore)
+                rebuilt = FieldToPropertyReEmit.Build(original, path, "RoR2.CharacterModel", "invisibilityCount", setter, out why, out notNeeded);
+                if (notNeeded)
                 {
                     Preloader.Log.LogInfo("Model setup needs no change: this Shaman no longer writes the old invisibilityCount field");
                     return;
@@ -148,7 +148,7 @@ namespace ShamanUnofficialPatch
                 // Harmony runs the transpiler while Patch runs, so redirected already holds both
                 // counts when the check below reads it.
                 h.Patch(initialize, transpiler: M("RedirectTranspiler"));
-                h.Patch(called, transpiler: M("RedirectTranspiler"));
+                h.Patch(overload, transpiler: M("RedirectTranspiler"));
                 if (redirected == 2)
                 {
                     Preloader.Log.LogInfo("Model setup changed: Shaman now sets invisibilityCount through the game's property, so the Shaman and its Acolytes can load");
@@ -296,14 +296,14 @@ namespace ShamanUnofficialPatch
                 }
 
                 var mesh = body.sharedMesh;
-                var asGame = mesh && mesh.name == SecondSkinMesh;
+                var secondSkin = mesh && mesh.name == SecondSkinMesh;
                 var id = body.GetInstanceID();
-                if (asGame == originals.ContainsKey(id))
+                if (secondSkin == originals.ContainsKey(id))
                 {
                     return;
                 }
 
-                if (asGame)
+                if (secondSkin)
                 {
                     LeaveOutExtraBones(body, id, mesh);
                 }
