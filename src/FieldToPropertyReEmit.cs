@@ -165,11 +165,12 @@ namespace ShamanUnofficialPatch
                         break;
                     case VariableDefinition v:
                         // Locals and parameters are matched by index to the new method's
-                        // definitions; an instance method's parameters sit one further on, after
-                        // its instance, whose Index is -1.
+                        // definitions.
                         ins.Operand = body.Variables[v.Index];
                         break;
                     case ParameterDefinition p:
+                        // An instance method's parameters sit one further on, after its instance,
+                        // whose Index is -1.
                         ins.Operand = dmd.Definition.Parameters[src.HasThis ? p.Index + 1 : p.Index];
                         break;
                     case Instruction _:
